@@ -1,0 +1,10 @@
+# `make` builds the four programs into out/, with the user32 stand-in beside them; `make test`
+# also runs the tests under Xvfb.
+all:
+	dotnet build 003_part/Setup.csproj
+	gcc -shared -fPIC -O2 -Wall -o out/libuser32.so stubs/user32/user32.c -lX11 -lpthread
+
+test: all
+	xvfb-run -a -s "-screen 0 1920x1080x24" dotnet test tests
+
+.PHONY: all test
