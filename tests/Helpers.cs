@@ -67,10 +67,11 @@ static class Helpers
         return record;
     }
 
-    /// <summary>Runs a program of the folder with mono, the folder as working folder.</summary>
+    /// <summary>Runs a program of the folder with mono, named as the wrapper names it, the folder as working folder.</summary>
     public static Process Start(string dir, string exe, string args = "")
     {
-        ProcessStartInfo psi = new ProcessStartInfo("mono", exe + " " + args);
+        string runtime = Path.Combine(Out, "runtime", Path.GetFileNameWithoutExtension(exe));
+        ProcessStartInfo psi = new ProcessStartInfo(File.Exists(runtime) ? runtime : "mono", exe + " " + args);
         psi.WorkingDirectory = dir;
         psi.UseShellExecute = false;
         psi.EnvironmentVariables["PATH"] = Path.Combine(Out, "../stubs/cmd") + ":" + psi.EnvironmentVariables["PATH"];
