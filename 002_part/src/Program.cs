@@ -141,6 +141,9 @@ class Program
         int matchedCount = 0;
         int screenW = Screen.PrimaryScreen.WorkingArea.Width;
 
+        // The watchdog tick and the pin listener's thread both run this pass, so the handle
+        // collections are used under one lock.
+        lock (initializedWidgets)
         EnumWindows(delegate (IntPtr hWnd, IntPtr lParam) {
             // Only visible, titled windows are considered. Title matching is the sole way to
             // recognise the browser app windows.
@@ -253,6 +256,7 @@ class Program
                 {
                     using (TcpClient client = listener.AcceptTcpClient())
                     using (NetworkStream ns = client.GetStream())
+                    try
                     {
                         byte[] buffer = new byte[1024];
                         int bytesRead = ns.Read(buffer, 0, buffer.Length);
@@ -273,6 +277,8 @@ class Program
                         byte[] respBytes = Encoding.UTF8.GetBytes(resp);
                         ns.Write(respBytes, 0, respBytes.Length);
                     }
+                    // A client that drops its connection ends only its own request, not the loop.
+                    catch (System.IO.IOException) { }
                     // Titles are re-checked right after each signal rather than waiting for the
                     // next tick. This runs on the listener thread, not the UI thread.
                     EnforceWindowPinAndBounds();
@@ -351,7 +357,7 @@ class Program
                     // Clearing the set makes every widget window, old or new, be repositioned on
                     // the next pass. Otherwise a newly opened widget that reuses a known handle
                     // would not be placed.
-                    initializedWidgets.Clear();
+                    lock (initializedWidgets) initializedWidgets.Clear();
                     LaunchBrowserWindow(true);
                 });
 
@@ -374,7 +380,7 @@ class Program
                 tray.ContextMenu = menu;
 
                 tray.DoubleClick += delegate(object s, EventArgs e) {
-                    initializedWidgets.Clear();
+                    lock (initializedWidgets) initializedWidgets.Clear();
                     LaunchBrowserWindow(true);
                 };
 
