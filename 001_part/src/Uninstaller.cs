@@ -21,14 +21,14 @@ class Uninstaller {
             }
         } catch { }
 
-        // All deletions share one try, so the first failure skips the remaining steps.
+        // Each deletion has its own try, so one that fails does not skip the steps after it.
         try {
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             foreach (string shortcut in new string[] { Path.Combine(desktop, "TELVAVAN 사내 협업 허브.lnk"), Path.Combine(desktop, "TELVAVAN 캘린더 위젯.lnk"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "TELVAVAN 캘린더 위젯.lnk") }) {
-                if (File.Exists(shortcut)) File.Delete(shortcut);
+                try { if (File.Exists(shortcut)) File.Delete(shortcut); } catch { }
             }
             string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "TELVAVAN");
-            if (Directory.Exists(startMenu)) Directory.Delete(startMenu, true);
+            try { if (Directory.Exists(startMenu)) Directory.Delete(startMenu, true); } catch { }
             // Passing false means a missing key does not throw.
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\TELVAVAN_WorkSync", false);
         } catch { }
