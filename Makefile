@@ -2,7 +2,7 @@
 # also runs the tests under Xvfb. Mono names a process after its runtime's file, so out/runtime
 # holds a copy of it under each tray program's name: Setup and Uninstall stop them by that name.
 all:
-	dotnet build 003_part/Setup.csproj
+	dotnet build Setup/Setup.csproj
 	mkdir -p out/runtime && for name in TELVAVAN-App TELVAVAN-Widget; do cp -u /usr/bin/mono-sgen out/runtime/$$name; done
 	gcc -shared -fPIC -O2 -Wall -o out/libuser32.so stubs/user32/user32.c -lX11 -lpthread
 
