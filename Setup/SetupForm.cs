@@ -22,8 +22,7 @@ internal class SetupForm : Form
 
     public SetupForm()
     {
-        string title = "TELVAVAN 사내 일정·프로젝트 데스크톱 설치 마법사";
-        this.Text = title;
+        this.Text = "TELVAVAN 사내 일정·프로젝트 데스크톱 설치 마법사";
         this.Size = new Size(540, 490);
         this.FormBorderStyle = FormBorderStyle.FixedDialog;
         this.MaximizeBox = false;
@@ -39,13 +38,11 @@ internal class SetupForm : Form
         header.BackColor = Color.White;
         // The header panel is added to the form only after its children. Docked at the top with
         // height 96, it covers form-relative y 0–95, so the fields start at y = 114.
-        Panel pnlLogo = header;
 
         PictureBox picLogo = new PictureBox();
         picLogo.Location = new Point(24, 16);
         picLogo.Size = new Size(210, 44);
         picLogo.SizeMode = PictureBoxSizeMode.Zoom;
-        PictureBox picLogoObj = picLogo;
         try
         {
             // The logo resource is optional. A missing or unreadable stream just leaves the
@@ -53,11 +50,11 @@ internal class SetupForm : Form
             Stream logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("telvavan-logo.png");
             if (logoStream != null)
             {
-                picLogoObj.Image = Image.FromStream(logoStream);
+                picLogo.Image = Image.FromStream(logoStream);
             }
         }
         catch { }
-        pnlLogo.Controls.Add(picLogoObj);
+        header.Controls.Add(picLogo);
 
         Label lblHeader = new Label();
         lblHeader.Text = "사내 일정공유 · 프로젝트 관리 · 캘린더 위젯 데스크톱 설치 패키지";
@@ -65,9 +62,8 @@ internal class SetupForm : Form
         lblHeader.Size = new Size(480, 22);
         lblHeader.Font = new Font("Malgun Gothic", 9.5f, FontStyle.Bold);
         lblHeader.ForeColor = Color.FromArgb(71, 85, 105);
-        Label lblHeaderObj = lblHeader;
-        pnlLogo.Controls.Add(lblHeaderObj);
-        this.Controls.Add(pnlLogo);
+        header.Controls.Add(lblHeader);
+        this.Controls.Add(header);
 
         int y = 114;
         // The default is a per-user folder under LocalApplicationData\Programs, which can be
@@ -79,9 +75,8 @@ internal class SetupForm : Form
         lblPath.Location = new Point(24, y);
         lblPath.Size = new Size(200, 20);
         lblPath.Font = new Font("Malgun Gothic", 9f, FontStyle.Bold);
-        Label lblPathObj = lblPath;
         y += 22;
-        this.Controls.Add(lblPathObj);
+        this.Controls.Add(lblPath);
 
         this.txtInstallPath = new TextBox();
         this.txtInstallPath.Text = defaultInstall;
@@ -96,9 +91,8 @@ internal class SetupForm : Form
         lblServer.Location = new Point(24, y);
         lblServer.Size = new Size(260, 20);
         lblServer.Font = new Font("Malgun Gothic", 9f, FontStyle.Bold);
-        Label lblServerObj = lblServer;
         y += 22;
-        this.Controls.Add(lblServerObj);
+        this.Controls.Add(lblServer);
 
         this.txtServerUrl = new TextBox();
         this.txtServerUrl.Text = "http://192.168.99.222:4000";
