@@ -314,104 +314,98 @@ class Program
         // the listener port.
         using (System.Threading.Mutex mutex = new System.Threading.Mutex(true, "TELVAVAN_WorkSync_PinWatcher_v2", out createdNew))
         {
-            try
+            if (!createdNew)
             {
-                if (!createdNew)
+                return;
+            }
+
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
+            StartLocalPinSignalServer();
+
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            string iconPath = System.IO.Path.Combine(baseDir, "telvavan.ico");
+            
+            NotifyIcon tray = new NotifyIcon();
+            if (System.IO.File.Exists(iconPath))
+            {
+                try { tray.Icon = new Icon(iconPath); } catch { tray.Icon = SystemIcons.Application; }
+            }
+            else
+            {
+                tray.Icon = SystemIcons.Application;
+            }
+            
+            tray.Text = "TELVAVAN 위젯 항상 위 고정 컨트롤러";
+            tray.Visible = true;
+
+            ContextMenu menu = new ContextMenu();
+            
+            MenuItem pinToggle = new MenuItem("📌 캘린더 위젯 항상 위 고정 유지", delegate(object s, EventArgs e) {
+                // Turning the toggle off unpins widgets on the next pass. A pin signal from
+                // the page turns it back on.
+                forcePinAllWidgets = !forcePinAllWidgets;
+                ((MenuItem)s).Checked = forcePinAllWidgets;
+                EnforceWindowPinAndBounds();
+            });
+            pinToggle.Checked = true;
+
+            MenuItem launchWidget = new MenuItem("📅 캘린더 데스크톱 위젯 띄우기", delegate(object s, EventArgs e) {
+                // Clearing the set makes every widget window, old or new, be repositioned on
+                // the next pass. Otherwise a newly opened widget that reuses a known handle
+                // would not be placed.
+                lock (initializedWidgets) initializedWidgets.Clear();
+                LaunchBrowserWindow(true);
+            });
+
+            MenuItem launchDashboard = new MenuItem("🖥️ TELVAVAN 사내 협업 허브 열기", delegate(object s, EventArgs e) {
+                LaunchBrowserWindow(false);
+            });
+
+            MenuItem exit = new MenuItem("종료", delegate(object s, EventArgs e) {
+                tray.Visible = false;
+                Application.Exit();
+            });
+
+            menu.MenuItems.Add(pinToggle);
+            menu.MenuItems.Add("-");
+            menu.MenuItems.Add(launchWidget);
+            menu.MenuItems.Add(launchDashboard);
+            menu.MenuItems.Add("-");
+            menu.MenuItems.Add(exit);
+
+            tray.ContextMenu = menu;
+
+            tray.DoubleClick += delegate(object s, EventArgs e) {
+                lock (initializedWidgets) initializedWidgets.Clear();
+                LaunchBrowserWindow(true);
+            };
+
+            System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer();
+            watchdog.Interval = 250;
+            watchdog.Tick += delegate(object s, EventArgs e) {
+                int matched = EnforceWindowPinAndBounds();
+                if (matched == 0)
                 {
-                    return;
-                }
-
-                Application.EnableVisualStyles();
-                Application.SetCompatibleTextRenderingDefault(false);
-
-                StartLocalPinSignalServer();
-
-                string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-                string iconPath = System.IO.Path.Combine(baseDir, "telvavan.ico");
-                
-                NotifyIcon tray = new NotifyIcon();
-                if (System.IO.File.Exists(iconPath))
-                {
-                    try { tray.Icon = new Icon(iconPath); } catch { tray.Icon = SystemIcons.Application; }
+                    idleTicks++;
+                    // The watchdog fires every 250 ms, so more than 100 consecutive ticks with
+                    // no matching window is about 25 seconds. The count resets as soon as any
+                    // widget or marker window is seen again.
+                    if (idleTicks > 100) // 25 seconds without any matching windows
+                    {
+                        tray.Visible = false;
+                        Application.Exit();
+                    }
                 }
                 else
                 {
-                    tray.Icon = SystemIcons.Application;
+                    idleTicks = 0;
                 }
-                
-                tray.Text = "TELVAVAN 위젯 항상 위 고정 컨트롤러";
-                tray.Visible = true;
+            };
+            watchdog.Start();
 
-                ContextMenu menu = new ContextMenu();
-                
-                MenuItem pinToggle = new MenuItem("📌 캘린더 위젯 항상 위 고정 유지", delegate(object s, EventArgs e) {
-                    // Turning the toggle off unpins widgets on the next pass. A pin signal from
-                    // the page turns it back on.
-                    forcePinAllWidgets = !forcePinAllWidgets;
-                    ((MenuItem)s).Checked = forcePinAllWidgets;
-                    EnforceWindowPinAndBounds();
-                });
-                pinToggle.Checked = true;
-
-                MenuItem launchWidget = new MenuItem("📅 캘린더 데스크톱 위젯 띄우기", delegate(object s, EventArgs e) {
-                    // Clearing the set makes every widget window, old or new, be repositioned on
-                    // the next pass. Otherwise a newly opened widget that reuses a known handle
-                    // would not be placed.
-                    lock (initializedWidgets) initializedWidgets.Clear();
-                    LaunchBrowserWindow(true);
-                });
-
-                MenuItem launchDashboard = new MenuItem("🖥️ TELVAVAN 사내 협업 허브 열기", delegate(object s, EventArgs e) {
-                    LaunchBrowserWindow(false);
-                });
-
-                MenuItem exit = new MenuItem("종료", delegate(object s, EventArgs e) {
-                    tray.Visible = false;
-                    Application.Exit();
-                });
-
-                menu.MenuItems.Add(pinToggle);
-                menu.MenuItems.Add("-");
-                menu.MenuItems.Add(launchWidget);
-                menu.MenuItems.Add(launchDashboard);
-                menu.MenuItems.Add("-");
-                menu.MenuItems.Add(exit);
-
-                tray.ContextMenu = menu;
-
-                tray.DoubleClick += delegate(object s, EventArgs e) {
-                    lock (initializedWidgets) initializedWidgets.Clear();
-                    LaunchBrowserWindow(true);
-                };
-
-                System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer();
-                watchdog.Interval = 250;
-                watchdog.Tick += delegate(object s, EventArgs e) {
-                    int matched = EnforceWindowPinAndBounds();
-                    if (matched == 0)
-                    {
-                        idleTicks++;
-                        // The watchdog fires every 250 ms, so more than 100 consecutive ticks with
-                        // no matching window is about 25 seconds. The count resets as soon as any
-                        // widget or marker window is seen again.
-                        if (idleTicks > 100) // 25 seconds without any matching windows
-                        {
-                            tray.Visible = false;
-                            Application.Exit();
-                        }
-                    }
-                    else
-                    {
-                        idleTicks = 0;
-                    }
-                };
-                watchdog.Start();
-
-                Application.Run();
-            }
-            finally
-            {
-            }
+            Application.Run();
         }
     }
 }
